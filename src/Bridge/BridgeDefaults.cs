@@ -17,7 +17,7 @@ public static class BridgeDefaults
     /// <summary>
     /// Per-user, under local app data; rebuilt on every read.
     /// </summary>
-    public static string DataDir => Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "BlenderMcp");
+    public static string DataDir => Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData, Environment.SpecialFolderOption.DoNotVerify), "BlenderMcp");
     public static string InstancesDir => Path.Combine(DataDir, "instances");
     public static string LogFile => Path.Combine(DataDir, "bridge.log");
 
