@@ -7,7 +7,7 @@ namespace BlenderMcp.Server.Service;
 
 internal sealed record PendingLaunch(int Pid, string? File, DateTime Started, bool Pin);
 
-internal sealed class Session(string id, List<string> folders, string owner, string blenderExe)
+internal sealed class Session(string id, List<string> folders, string owner, string? blenderExe)
 {
     public string Id { get; } = id;
 
@@ -15,7 +15,7 @@ internal sealed class Session(string id, List<string> folders, string owner, str
 
     public string Owner { get; } = owner;
 
-    public string BlenderExe { get; } = blenderExe;
+    public string? BlenderExe { get; } = blenderExe;
 
     public DateTime Since { get; } = DateTime.Now;
 
@@ -79,7 +79,7 @@ internal sealed class Router
     }
 
     /// <summary>Registers a newly connected session; it has no Blender until its first call is routed.</summary>
-    public Session Add(string id, List<string> folders, string owner, string blenderExe)
+    public Session Add(string id, List<string> folders, string owner, string? blenderExe)
     {
         var s = new Session(id, folders, owner, blenderExe);
         lock (_idleLock)
