@@ -116,8 +116,21 @@ internal sealed class Bridge : IDisposable
     }
 
     private List<int> RecordedPids() => Directory.Exists(InstancesDir)
-        ? Directory.GetFiles(InstancesDir, "*.json").Select(f => (int?)JsonNode.Parse(File.ReadAllText(f))?["pid"] ?? 0).ToList()
+        ? Directory.GetFiles(InstancesDir, "*.json").Select(RecordedPid).ToList()
         : [];
+
+    /// <summary>The pid in one record, or 0 when the record went away while it was read.</summary>
+    private static int RecordedPid(string record)
+    {
+        try
+        {
+            return (int?)JsonNode.Parse(File.ReadAllText(record))?["pid"] ?? 0;
+        }
+        catch (IOException)
+        {
+            return 0;
+        }
+    }
 
     private static int FreePort()
     {

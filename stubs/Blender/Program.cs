@@ -30,7 +30,9 @@ if (listener is null)
 var port = ((IPEndPoint)listener.LocalEndpoint).Port;
 Directory.CreateDirectory(BridgeDefaults.InstancesDir);
 var record = Path.Combine(BridgeDefaults.InstancesDir, $"{port}.json");
-File.WriteAllText(record, new JsonObject { ["port"] = port, ["pid"] = Environment.ProcessId, ["file"] = file }.ToJsonString());
+// Written under another name and moved into place, so no reader ever sees a half-written record.
+File.WriteAllText(record + ".tmp", new JsonObject { ["port"] = port, ["pid"] = Environment.ProcessId, ["file"] = file }.ToJsonString());
+File.Move(record + ".tmp", record, true);
 
 while (true)
 {
