@@ -22,6 +22,8 @@ internal static class BridgeService
     private const int MaxLineBytes = 64 * 1024 * 1024;
 
     private static int _connections;
+    /// <summary>Held from each accept until its client is counted; the idle watchdog takes it after stopping the listener.</summary>
+    private static readonly object AcceptLock = new();
     private static readonly Router Router = new();
 
     /// <summary>Serializes writes to the client and appends the delimiter.</summary>
@@ -99,8 +101,9 @@ internal static class BridgeService
                 // Fully idle — but a session may connect between the check and
                 // the stop. Stop, re-check the counter, restart if one snuck in.
                 listener.Stop();
-                // The connection counter goes up only after an accept succeeds, so a count above
-                // zero here means a client was accepted just before Stop.
+                // The accept loop counts each client before it lets go of AcceptLock, so once the
+                // lock has been had here, a count above zero means a client was accepted just before Stop.
+                lock (AcceptLock) { }
                 if (Volatile.Read(ref _connections) > 0)
                 {
                     try { listener.Start(); continue; }
@@ -114,7 +117,9 @@ internal static class BridgeService
         while (true)
         {
             TcpClient client;
-            try { client = listener.AcceptTcpClient(); }
+            // Counted before AcceptLock is let go and before the handler task starts, so the watchdog
+            // never sees zero while a just-accepted session is still starting up.
+            try { lock (AcceptLock) { client = listener.AcceptTcpClient(); Interlocked.Increment(ref _connections); } }
             catch (SocketException ex)
             {
                 ServiceLog.Write($"accept failed ({ex.SocketErrorCode}); still listening");
@@ -130,9 +135,6 @@ internal static class BridgeService
             }
 
             client.NoDelay = true;
-            // Counted before the handler task starts, so the watchdog never sees zero while a
-            // just-accepted session is still starting up.
-            Interlocked.Increment(ref _connections);
             _ = Task.Run(async () =>
             {
                 try { await HandleClientAsync(client).ConfigureAwait(false); }

@@ -23,7 +23,7 @@ internal static class ServiceLog
                 }
                 // The folder is created on every write so the log still works if the folder is
                 // deleted while running.
-                Directory.CreateDirectory(Path.GetDirectoryName(File)!);
+                Directory.CreateDirectory(Path.GetDirectoryName(Path.GetFullPath(File))!);
                 // Past 2 MB the file becomes .old, replacing any earlier one, so at most about
                 // twice that is kept on disk.
                 if (System.IO.File.Exists(File) && new FileInfo(File).Length > 2 * 1024 * 1024)
