@@ -249,23 +249,23 @@ internal sealed class Router
             throw new BridgeError($"Several .blend files near {s.Folders.Last()}: {string.Join(", ", blends.Take(10))}. Call blender_session action=open path=<the .blend to use>, or action=select for a Blender that is already open.");
         }
         // Only Blenders whose add-on answered are offered when no file matches.
-        var free2 = all.Where(i => i.Answered && Holder(i, s) is null).ToList();
-        if (free2.Count == 1)
+        var freeAnswering = all.Where(i => i.Answered && Holder(i, s) is null).ToList();
+        if (freeAnswering.Count == 1)
         {
-            Assign(s, free2[0], "the only open Blender no other session is using");
-            return free2[0];
+            Assign(s, freeAnswering[0], "the only open Blender no other session is using");
+            return freeAnswering[0];
         }
-        if (free2.Count > 1)
+        if (freeAnswering.Count > 1)
         {
             // With several free Blenders, a single one with an unsaved scene is taken as the blank
             // one to use.
-            var unsaved = free2.Where(i => i.File.Length == 0).ToList();
+            var unsaved = freeAnswering.Where(i => i.File.Length == 0).ToList();
             if (unsaved.Count == 1)
             {
                 Assign(s, unsaved[0], "the only free Blender with an unsaved scene");
                 return unsaved[0];
             }
-            throw new BridgeError("Several Blenders are open and none has a file in this session's folder: " + string.Join("; ", free2.Select(i => $"port {i.Port}: {i.FileLabel}")) + ". Call blender_session action=select target=<port or file name>, or action=open path=<.blend>.");
+            throw new BridgeError("Several Blenders are open and none has a file in this session's folder: " + string.Join("; ", freeAnswering.Select(i => $"port {i.Port}: {i.FileLabel}")) + ". Call blender_session action=select target=<port or file name>, or action=open path=<.blend>.");
         }
         StartLocked(s, all, null, false);
         return null;
