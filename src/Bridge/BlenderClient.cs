@@ -30,8 +30,8 @@ public sealed class BlenderOptions
     /// <summary>How long a TCP connect may take.</summary>
     public TimeSpan ConnectTimeout { get; set; } = TimeSpan.FromSeconds(3);
 
-    /// <summary>The bridge service's own HTTP listen port.</summary>
-    public int BridgePort { get; set; } = 9870;
+    /// <summary>The bridge service's own TCP listen port.</summary>
+    public int BridgePort { get; set; } = BridgeDefaults.ServicePort;
 
     /// <summary>"host:port" the calls go to, for diagnostics.</summary>
     public string Endpoint => UseBridge ? $"bridge service 127.0.0.1:{BridgePort}" : $"{Host}:{Port}";
